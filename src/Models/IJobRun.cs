@@ -1,0 +1,24 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using System;
+using Talrenia.Common.EFCore;
+
+namespace Talrenia.WebJobs.Models
+{
+    /// <summary>
+    /// One run of a job. TKey is constrained to a value type with equality but no member here uses
+    /// it.
+    /// </summary>
+    public interface IJobRun<TKey> : Common.Models.IAudit where TKey : struct, IEquatable<TKey>
+    {
+        /// <summary>
+        /// Null while the run has not finished.
+        /// </summary>
+        DateTime? EndDateTime { get; set; }
+        int IDJobRun { get; set; }
+        int JobStatusID { get; set; }
+        string JobStatusSys { get; set; }
+        DateTime StartDateTime { get; set; }
+        string StatusMessage { get; set; }
+    }
+}
