@@ -1,5 +1,4 @@
 using Talrenia.AspNetCore.Mvc;
-using Talrenia.Common.Serialization;
 
 namespace Talrenia.WebJobs
 {

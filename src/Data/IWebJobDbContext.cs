@@ -3,7 +3,8 @@ using System;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using Talrenia.Common.EFCore;
-using Talrenia.WebJobs.Models;
+using Talrenia.Common.Models;
+using Talrenia.WebJobs.Entities;
 
 namespace Talrenia.WebJobs.Data
 {
@@ -15,5 +16,6 @@ namespace Talrenia.WebJobs.Data
     {
         GenericDbSet<IJobRun<TKey>> JobRun { get; }        
         GenericDbSet<IJobStatus<TKey>> JobStatus { get; }        
+        DbSet<SysJobStatus> SysJobStatus { get; }
     }
 }

@@ -1,9 +1,5 @@
 using Kendo.Mvc.UI;
 using Talrenia.AspNetCore.Mvc;
-using Talrenia.AspNetCore.Mvc.Kendo;
-using Talrenia.Common.Logic;
-using Talrenia.EFCore;
-using Talrenia.WebJobs.Attributes;
 
 namespace Talrenia.WebJobs.Helpers
 {

@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using System;
 using Talrenia.Common.EFCore;
 
-namespace Talrenia.WebJobs.Models
+namespace Talrenia.Common.Models
 {
     /// <summary>
     /// One run of a job. TKey is constrained to a value type with equality but no member here uses
@@ -15,8 +15,8 @@ namespace Talrenia.WebJobs.Models
         /// Null while the run has not finished.
         /// </summary>
         DateTime? EndDateTime { get; set; }
-        int IDJobRun { get; set; }
-        int JobStatusID { get; set; }
+        TKey IDJobRun { get; set; }
+        TKey JobStatusID { get; set; }
         string JobStatusSys { get; set; }
         DateTime StartDateTime { get; set; }
         string StatusMessage { get; set; }

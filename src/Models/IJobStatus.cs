@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using System;
 using Talrenia.Common.EFCore;
 
-namespace Talrenia.WebJobs.Models
+namespace Talrenia.Common.Models
 {
     public interface IJobStatus<TKey> : Common.Models.IAudit, Common.Calculations.IScheduleDaily, Common.Calculations.ISchedule where TKey : struct, IEquatable<TKey>
     {
@@ -14,13 +14,13 @@ namespace Talrenia.WebJobs.Models
         string ActiveEnvironments { get; set; }
         bool EmailErrors { get; set; }
         string EmailErrorsToAddress { get; set; }
-        int IDJobStatus { get; set; }
+        TKey IDJobStatus { get; set; }
         string JobName { get; set; }
         DateTime? LastErrorDate { get; set; }
         /// <summary>
         /// Id of the most recent run; LastJobRun holds that run as an object.
         /// </summary>
-        int? LastJobRunID { get; set; }
+        TKey? LastJobRunID { get; set; }
         DateTime? LastRun { get; set; }
         DateTime? LastScheduleRun { get; set; }
         string LastStatus { get; set; }
