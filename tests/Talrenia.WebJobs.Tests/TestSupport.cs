@@ -59,11 +59,15 @@ public static class TestDb
 
     public static async Task Until(Func<Task<bool>> condition)
     {
-        for (int i = 0; i < 100 && !await condition(); i++)
+        for (int i = 0; i < 100; i++)
         {
+            if (await condition())
+            {
+                return;
+            }
             await Task.Delay(100);
         }
-        Assert.True(await condition());
+        Assert.Fail("The condition did not come true within 10 seconds");
     }
 }
 
