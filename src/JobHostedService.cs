@@ -21,10 +21,12 @@ namespace Talrenia.WebJobs
         private System.Threading.Timer _timer;
 
         private JobHostedServiceOptions options;
+        private readonly ILogger<JobHostedService<TKey>> logger;
 
-        public JobHostedService(IServiceScopeFactory serviceScopeFactory, IOptionsMonitor<JobHostedServiceOptions> options)
+        public JobHostedService(IServiceScopeFactory serviceScopeFactory, IOptionsMonitor<JobHostedServiceOptions> options, ILogger<JobHostedService<TKey>> logger)
         {
             this.serviceScopeFactory = serviceScopeFactory;
+            this.logger = logger;
             // Later option changes replace this field, but the timer period is read only once, in
             // StartAsync.
             options.OnChange(o => this.options = o);
@@ -43,7 +45,7 @@ namespace Talrenia.WebJobs
         protected virtual void DoWork(object? state)
         {
             // The task is not awaited, so a run that takes longer than the interval overlaps the
-            // next one.
+            // next one. A failure is logged when the task ends.
             _ = System.Threading.Tasks.Task.Run(async () =>
             {
                 // Each run gets its own scope, so its DbContext is never shared with a concurrent
@@ -52,7 +54,7 @@ namespace Talrenia.WebJobs
                 var serviceprovider = scope.ServiceProvider;
                 var dbContext = serviceprovider.GetRequiredService<IWebJobDbContext<TKey>>();
                 await JobManager<TKey>.RunJobs(this.serviceScopeFactory, dbContext);                
-            });
+            }).ContinueWith(t => logger.LogError(t.Exception, "Error running due jobs"), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public Task StopAsync(System.Threading.CancellationToken stoppingToken)

@@ -55,11 +55,12 @@ public class JobLockWrapper : IDistributedSemaphore
         else if (LockType == LockTypes.SqlDistributedLock)
         {
             // The handle is stored on the wrapper because disposing the returned handle releases
-            // through the wrapper, not through itself.
-            this.sqlDistributedLockHandle = sqlDistributedLock.TryAcquire(timeout, cancellationToken);
-            if (sqlDistributedLockHandle != null)
-                return new JobLockWrapperHandle(this);
-            return null;
+            // through the wrapper, not through itself. A failed try keeps the handle already held.
+            var handle = sqlDistributedLock.TryAcquire(timeout, cancellationToken);
+            if (handle == null)
+                return null;
+            this.sqlDistributedLockHandle = handle;
+            return new JobLockWrapperHandle(this);
 
         }
         else throw new NotImplementedException();
@@ -102,10 +103,11 @@ public class JobLockWrapper : IDistributedSemaphore
         }
         else if (LockType == LockTypes.SqlDistributedLock)
         {
-            this.sqlDistributedLockHandle = await sqlDistributedLock.TryAcquireAsync(timeout, cancellationToken);
-            if (sqlDistributedLockHandle != null)
-                return new JobLockWrapperHandle(this);
-            return null;
+            var handle = await sqlDistributedLock.TryAcquireAsync(timeout, cancellationToken);
+            if (handle == null)
+                return null;
+            this.sqlDistributedLockHandle = handle;
+            return new JobLockWrapperHandle(this);
 
         }
         else throw new NotImplementedException();
@@ -134,7 +136,8 @@ public class JobLockWrapper : IDistributedSemaphore
     }
 
     /// <summary>
-    /// Set after the first synchronous release, so Dispose releases only once per wrapper instance.
+    /// Set after a synchronous release and cleared on each acquire, so Dispose releases once per
+    /// acquire.
     /// </summary>
     private bool disposedValue;
     /// <summary>
@@ -145,6 +148,7 @@ public class JobLockWrapper : IDistributedSemaphore
         public JobLockWrapperHandle(JobLockWrapper lockWrapper)
         {
             this.lockWrapper = lockWrapper;
+            lockWrapper.disposedValue = false;
         }
 
         public CancellationToken HandleLostToken => throw new NotImplementedException();

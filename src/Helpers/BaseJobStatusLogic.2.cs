@@ -276,6 +276,9 @@ public class BaseJobStatusLogic<TKey>: IJobStatusLogic<TKey>
 
             var threadResult = new ThreadResult();
 
+            // Registered before Task.Run, so the finally block always finds the entry to remove.
+            RunningJobs[jobName] = new CancellationTokenSource();
+
             // Start thread
             var t = Task.Run(async () =>
             {
@@ -305,10 +308,6 @@ public class BaseJobStatusLogic<TKey>: IJobStatusLogic<TKey>
                 threadResult.Finished = true;
             });
 
-            // Registered only after Task.Run has been queued, so a job that finishes very quickly
-            // can remove its entry in the finally block before this line adds it, leaving a stale
-            // token source under the job name.
-            RunningJobs[jobName] = new CancellationTokenSource();
             // The tracking id is a fresh Guid, so the update branch only covers an unexpected
             // collision.
             RunJobThreads.AddOrUpdate(trackingId, _ => threadResult, (_, _) => threadResult);
@@ -447,19 +446,16 @@ public class BaseJobStatusLogic<TKey>: IJobStatusLogic<TKey>
 
         var dsRequest = request.ToDataSourceRequest();
 
-        // The default StartDateTime descending sort is added only when filters are present and no
-        // sort was given. An unfiltered request keeps whatever order the query returns.
-        if (dsRequest.Filters != null && dsRequest.Filters.Count > 0)
+        // The default StartDateTime descending sort is added whenever no sort was given, so pages
+        // follow a fixed order.
+        if ((dsRequest.Sorts == null) || !dsRequest.Sorts.Any())
         {
-            if ((dsRequest.Sorts == null) || !dsRequest.Sorts.Any())
+            if (dsRequest.Sorts == null)
             {
-                if (dsRequest.Sorts == null)
-                {
-                    dsRequest.Sorts = new List<SortDescriptor>();
-                }
-
-                dsRequest.Sorts.Add(new SortDescriptor { Member = "StartDateTime", SortDirection = ListSortDirection.Descending });
+                dsRequest.Sorts = new List<SortDescriptor>();
             }
+
+            dsRequest.Sorts.Add(new SortDescriptor { Member = "StartDateTime", SortDirection = ListSortDirection.Descending });
         }
         
         return await query.ToDataSourceResultAsync(dsRequest, cancellationToken);

@@ -342,6 +342,9 @@ public class BaseJobStatusLogic<TKey> : IJobStatusLogic<TKey>
             // Start the job in a background task with scoped DbContext alive
             var threadResult = new ThreadResult();
 
+            // Track the running job before it starts, so its finally block always finds the entry
+            RunningJobs[jobName] = new CancellationTokenSource();
+
             // Not awaited, so the method returns the tracking ID at once. The request's
             // cancellationToken is not passed in, so the run continues after the client
             // disconnects.
@@ -369,9 +372,6 @@ public class BaseJobStatusLogic<TKey> : IJobStatusLogic<TKey>
                 }
                 threadResult.Finished = true;
             } );
-
-            // Track the running job
-            RunningJobs[jobName] = new CancellationTokenSource();
 
             // Store the thread result with tracking ID
             RunJobThreads.AddOrUpdate( trackingId,
@@ -522,19 +522,14 @@ public class BaseJobStatusLogic<TKey> : IJobStatusLogic<TKey>
         // Converted first so the sort list can be changed before the query runs.
         DataSourceRequest dataSourceRequest = request.ToDataSourceRequest();
 
-        // When filtering without an explicit sort, show the newest runs first
-        if ( dataSourceRequest.Filters != null && dataSourceRequest.Filters.Count > 0 )
+        // Without an explicit sort, show the newest runs first, so pages follow a fixed order
+        if ( dataSourceRequest.Sorts == null || !dataSourceRequest.Sorts.Any() )
         {
-            // Applies only when filters are present and no sort was requested. Unfiltered requests
-            // keep their order unchanged.
-            if ( dataSourceRequest.Sorts == null || !dataSourceRequest.Sorts.Any() )
+            if ( dataSourceRequest.Sorts == null )
             {
-                if ( dataSourceRequest.Sorts == null )
-                {
-                    dataSourceRequest.Sorts = new List<SortDescriptor>();
-                }
-                dataSourceRequest.Sorts.Add( new SortDescriptor { Member = "StartDateTime", SortDirection = ListSortDirection.Descending } );
+                dataSourceRequest.Sorts = new List<SortDescriptor>();
             }
+            dataSourceRequest.Sorts.Add( new SortDescriptor { Member = "StartDateTime", SortDirection = ListSortDirection.Descending } );
         }
 
         // Filtering, the sort and paging are applied to the query before it runs, rather than to

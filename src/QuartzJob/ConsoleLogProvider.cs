@@ -14,9 +14,9 @@ public class ConsoleLogProvider : ILogProvider
         {
             if (level >= Quartz.Logging.LogLevel.Info && func != null)
             {
-                // The extra parameters are passed to Console.WriteLine as format arguments for the
-                // message.
-                Console.WriteLine("[" + DateTime.Now.ToLongTimeString() + "] [" + level + "] " + func(), parameters);
+                // The extra parameters, when there are any, are format arguments for the message;
+                // without them its braces are plain text.
+                Console.WriteLine("[" + DateTime.Now.ToLongTimeString() + "] [" + level + "] " + (parameters?.Length > 0 ? string.Format(func(), parameters) : func()));
             }
 
             // Returning true reports the level as enabled, even for levels this writes nothing

@@ -32,9 +32,9 @@ public class ILoggerLogProvider : ILogProvider, IDisposable
         {
             if (level >= LogLevel && func != null)
             {
-                // Braces in the message text are read as format placeholders by string.Format, and
-                // unmatched ones throw FormatException.
-                string sMessage = string.Format("[" + DateTime.Now.ToLongTimeString() + "] [" + level + "] " + func(), parameters);
+                // The message is a format string only when parameters come with it; otherwise its
+                // braces are plain text.
+                string sMessage = "[" + DateTime.Now.ToLongTimeString() + "] [" + level + "] " + (parameters?.Length > 0 ? string.Format(func(), parameters) : func());
                 // Every level that passes the filter, warnings and errors included, is written as
                 // Information.
                 _logger.LogMessage(Talrenia.Common.Helpers.LogEntryErrorLevel.Information, sMessage);

@@ -105,11 +105,11 @@ public sealed class JobStatusLogicTests : IDisposable
     }
 
     [Fact]
-    public async Task HistoryGridJoinsRunsNewestFirstWhenFilteredWithoutSortAndPages()
+    public async Task HistoryGridJoinsRunsNewestFirstWithoutSortAndPages()
     {
         var row = await TestDb.Row(db, "HistoryJob");
         await db.SaveChangesAsync();
-        foreach (var (start, status) in new[] { (DateTime.Now.AddHours(-2), "Success"), (DateTime.Now.AddHours(-1), "Error") })
+        foreach (var (start, status) in new[] { (DateTime.Now.AddHours(-2), "Success"), (DateTime.Now.AddDays(1), "Error") })
         {
             var run = db.JobRun.New();
             run.JobStatusID = row.IDJobStatus;
@@ -122,6 +122,9 @@ public sealed class JobStatusLogicTests : IDisposable
 
         var newestFirst = await logic.GetJobHistoryGridDataAsync(new WebApiDataSourceRequest { Filters = [filter] });
         Assert.Equal(["Error", "Success"], newestFirst.Data!.Cast<JobHistoryGridViewModel<int>>().Select(x => x.LastStatus));
+        var unfiltered = await logic.GetJobHistoryGridDataAsync(new WebApiDataSourceRequest { Page = 1, PageSize = 1 });
+        var top = Assert.Single(unfiltered.Data!.Cast<JobHistoryGridViewModel<int>>());
+        Assert.Equal(("HistoryJob", "Error"), (top.JobName, top.LastStatus));
 
         var secondPage = await logic.GetJobHistoryGridDataAsync(new WebApiDataSourceRequest
         {
@@ -205,14 +208,17 @@ public sealed class JobStatusLogicTests : IDisposable
         JobManager.LockType = lockType;
         try
         {
-            var handle = new JobLockWrapper("LockedJob", lockType, TestDb.ConnectionString).TryAcquire();
+            var wrapper = new JobLockWrapper("LockedJob", lockType, TestDb.ConnectionString);
+            var handle = wrapper.TryAcquire();
             Assert.NotNull(handle);
+            Assert.Null(wrapper.TryAcquire());
             Assert.Null(new JobLockWrapper("LockedJob", lockType, TestDb.ConnectionString).TryAcquire());
 
             var result = await new JobHelper<int>(scope.ServiceProvider, "LockedJob").RunJob();
             Assert.Equal("Job is already running", result.Message);
 
             handle.Dispose();
+            wrapper.TryAcquire()!.Dispose();
             using var again = new JobLockWrapper("LockedJob", lockType, TestDb.ConnectionString).TryAcquire();
             Assert.NotNull(again);
         }

@@ -72,10 +72,12 @@ public class QuartzTests
         var logger = logProvider.GetLogger("test");
         logger(Quartz.Logging.LogLevel.Info, () => "quiet");
         logger(Quartz.Logging.LogLevel.Error, () => "loud {0}", null, 1);
+        logger(Quartz.Logging.LogLevel.Warn, () => "plain {braces}");
 
-        var line = Assert.Single(RecordingLogger.Lines);
-        Assert.Equal(LogEntryErrorLevel.Information, line.Level);
-        Assert.EndsWith("[Error] loud 1", line.Message);
+        Assert.Equal(2, RecordingLogger.Lines.Count);
+        Assert.Equal(LogEntryErrorLevel.Information, RecordingLogger.Lines[0].Level);
+        Assert.EndsWith("[Error] loud 1", RecordingLogger.Lines[0].Message);
+        Assert.EndsWith("[Warn] plain {braces}", RecordingLogger.Lines[1].Message);
     }
 
     [Fact]
@@ -86,12 +88,12 @@ public class QuartzTests
         Console.SetOut(output);
         try
         {
-            new ConsoleLogProvider().GetLogger("test")(Quartz.Logging.LogLevel.Info, () => "hello quartz");
+            new ConsoleLogProvider().GetLogger("test")(Quartz.Logging.LogLevel.Info, () => "hello quartz {0}");
         }
         finally
         {
             Console.SetOut(original);
         }
-        Assert.Contains("[Info] hello quartz", output.ToString());
+        Assert.Contains("[Info] hello quartz {0}", output.ToString());
     }
 }
