@@ -51,8 +51,7 @@ namespace Talrenia.WebJobs
                 // Each run gets its own scope, so its DbContext is never shared with a concurrent
                 // run.
                 using var scope = serviceScopeFactory.CreateScope();
-                var serviceprovider = scope.ServiceProvider;
-                var dbContext = serviceprovider.GetRequiredService<IWebJobDbContext<TKey>>();
+                var dbContext = scope.ServiceProvider.GetRequiredService<IWebJobDbContext<TKey>>();
                 await JobManager<TKey>.RunJobs(this.serviceScopeFactory, dbContext);                
             }).ContinueWith(t => logger.LogError(t.Exception, "Error running due jobs"), TaskContinuationOptions.OnlyOnFaulted);
         }

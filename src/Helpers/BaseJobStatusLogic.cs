@@ -106,40 +106,40 @@ public class BaseJobStatusLogic<TKey> : IJobStatusLogic<TKey>
         // appears, with LastRun, StatusMessage and LastStatus null.
         var jobStatusQuery = db.JobStatus
             .GroupJoin( db.JobRun,
-                        a => a.LastJobRunID,
-                        r => (TKey?)r.IDJobRun,
-                        ( a, _r ) => new { a, _r } )
-            .SelectMany( h => h._r.DefaultIfEmpty(), ( g, r ) => new { g, r } )
+                        status => status.LastJobRunID,
+                        run => (TKey?)run.IDJobRun,
+                        ( status, runs ) => new { status, runs } )
+            .SelectMany( x => x.runs.DefaultIfEmpty(), ( x, run ) => new { x.status, run } )
             .GroupJoin( db.SysJobStatus,
-                        h => h.r.JobStatusSys,
-                        s => s.SysValue,
-                        ( h, _s ) => new { h, _s } )
-            .SelectMany( h => h._s.DefaultIfEmpty(), ( h, s ) => new JobStatusGridViewModel<TKey>
+                        x => x.run.JobStatusSys,
+                        sys => sys.SysValue,
+                        ( x, sysStatuses ) => new { x.status, x.run, sysStatuses } )
+            .SelectMany( x => x.sysStatuses.DefaultIfEmpty(), ( x, sys ) => new JobStatusGridViewModel<TKey>
             {
-                Active = h.h.g.a.Active,
-                IDJobStatus = h.h.g.a.IDJobStatus,
-                JobName = h.h.g.a.JobName,
-                LastErrorDate = h.h.g.a.LastErrorDate,
-                LastRun = h.h.r.StartDateTime,
-                LastStatus = s.Description,
-                StatusMessage = h.h.r.StatusMessage,
-                Interval = h.h.g.a.Interval,
-                Frequency = h.h.g.a.Frequency,
-                StartDateTime = h.h.g.a.StartDateTime,
-                LastScheduleRun = h.h.g.a.LastScheduleRun,
-                NextScheduledRun = h.h.g.a.NextScheduledRun,
-                ActiveEnvironments = h.h.g.a.ActiveEnvironments,
-                Monday = h.h.g.a.Monday,
-                Tuesday = h.h.g.a.Tuesday,
-                Wednesday = h.h.g.a.Wednesday,
-                Thursday = h.h.g.a.Thursday,
-                Friday = h.h.g.a.Friday,
-                Saturday = h.h.g.a.Saturday,
-                Sunday = h.h.g.a.Sunday,
-                DailyStartTime = h.h.g.a.DailyStartTime,
-                DailyEndTime = h.h.g.a.DailyEndTime,
-                EmailErrors = h.h.g.a.EmailErrors,
-                EmailErrorsToAddress = h.h.g.a.EmailErrorsToAddress,
+                Active = x.status.Active,
+                IDJobStatus = x.status.IDJobStatus,
+                JobName = x.status.JobName,
+                LastErrorDate = x.status.LastErrorDate,
+                LastRun = x.run.StartDateTime,
+                LastStatus = sys.Description,
+                StatusMessage = x.run.StatusMessage,
+                Interval = x.status.Interval,
+                Frequency = x.status.Frequency,
+                StartDateTime = x.status.StartDateTime,
+                LastScheduleRun = x.status.LastScheduleRun,
+                NextScheduledRun = x.status.NextScheduledRun,
+                ActiveEnvironments = x.status.ActiveEnvironments,
+                Monday = x.status.Monday,
+                Tuesday = x.status.Tuesday,
+                Wednesday = x.status.Wednesday,
+                Thursday = x.status.Thursday,
+                Friday = x.status.Friday,
+                Saturday = x.status.Saturday,
+                Sunday = x.status.Sunday,
+                DailyStartTime = x.status.DailyStartTime,
+                DailyEndTime = x.status.DailyEndTime,
+                EmailErrors = x.status.EmailErrors,
+                EmailErrorsToAddress = x.status.EmailErrorsToAddress,
             } );
 
         // The whole set is loaded because Hidden, Running and the display fields are computed in
@@ -352,8 +352,7 @@ public class BaseJobStatusLogic<TKey> : IJobStatusLogic<TKey>
             {
                 try
                 {
-                    JobResult result = await job.RunJob();
-                    threadResult.Result = result;
+                    threadResult.Result = await job.RunJob();
                 }
                 catch ( Exception ex )
                 {
