@@ -26,7 +26,7 @@ public class JobLockWrapper : IDistributedSemaphore
             // Semaphores are shared across instances by name, so two wrappers with the same name
             // in one process exclude each other. GetOrAdd may build a spare semaphore that is then
             // discarded.
-            semaphoreSlim = locks.GetOrAdd(LockName, new SemaphoreSlim(1));
+            semaphoreSlim = locks.GetOrAdd(LockName, new SemaphoreSlim(MaxCount));
         }
         else if (LockType == LockTypes.SqlDistributedLock)
         {
@@ -72,8 +72,8 @@ public class JobLockWrapper : IDistributedSemaphore
     {
         if (LockType == LockTypes.SemaphoreSlim)
         {
-            // A null timeout becomes -1 ms, which waits indefinitely.
-            if(semaphoreSlim.Wait(timeout ?? TimeSpan.FromMilliseconds(-1), cancellationToken))
+            // A null timeout waits indefinitely.
+            if(semaphoreSlim.Wait(timeout ?? Timeout.InfiniteTimeSpan, cancellationToken))
                 return new JobLockWrapperHandle(this);
             
             throw new TimeoutException();
@@ -117,7 +117,7 @@ public class JobLockWrapper : IDistributedSemaphore
     {
         if (LockType == LockTypes.SemaphoreSlim)
         {
-            bool acquiredLock = await semaphoreSlim.WaitAsync(timeout ?? TimeSpan.FromMilliseconds(-1), cancellationToken);
+            bool acquiredLock = await semaphoreSlim.WaitAsync(timeout ?? Timeout.InfiniteTimeSpan, cancellationToken);
             if (acquiredLock)
             {
                 return new JobLockWrapperHandle(this);

@@ -6,8 +6,7 @@ using Talrenia.Common.EFCore;
 namespace Talrenia.Common.Models
 {
     /// <summary>
-    /// One run of a job. TKey is constrained to a value type with equality but no member here uses
-    /// it.
+    /// One run of a job, keyed by the same TKey as its job status.
     /// </summary>
     public interface IJobRun<TKey> : Common.Models.IAudit where TKey : struct, IEquatable<TKey>
     {
